@@ -200,9 +200,9 @@ public class SoftStoreManager
 				await InitializeStoreContext();
 			}
 
-			var checkoutId = await storeContext.GetCustomerCollectionsIdAsync(ticket, storeid);
+			var customerCollectionsId = await storeContext.GetCustomerCollectionsIdAsync(ticket, storeid);
 
-			if (string.IsNullOrEmpty(checkoutId))
+			if (string.IsNullOrEmpty(customerCollectionsId))
 			{
 				DebugOutput("GetCustomerCollectionsIdAsync returned null or empty string.");
 			}
@@ -211,7 +211,7 @@ public class SoftStoreManager
 				DebugOutput("GetCustomerCollectionsIdAsync returned string.");
 			}
 
-			return checkoutId;
+			return customerCollectionsId;
 		}
 		catch (Exception ex)
 		{
