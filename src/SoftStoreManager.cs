@@ -75,20 +75,14 @@ public class SoftStoreManager
 		try
 		{
 			storeContext = StoreContext.GetDefault();
-			IntPtr windowHandle = IntPtr.Zero;
 
 			if (externalWindowHandle != IntPtr.Zero)
-			{
-				windowHandle = externalWindowHandle;
-			}
-
-			if (windowHandle != IntPtr.Zero)
 			{
 				// A desktop process has no core window, so the store context must be bound to a
 				// host window before store dialogs such as the purchase prompt can be shown.
 				// Without a handle, this step is skipped.
 				var initializeWithWindow = (IInitializeWithWindow)(object)storeContext;
-				initializeWithWindow.Initialize(windowHandle);
+				initializeWithWindow.Initialize(externalWindowHandle);
 			}
 		}
 		catch (Exception ex)
@@ -117,9 +111,7 @@ public class SoftStoreManager
 				await InitializeStoreContext();
 			}
 
-			var result = await storeContext.RequestPurchaseAsync(storeid);
-
-			return result;
+			return await storeContext.RequestPurchaseAsync(storeid);
 		}
 		catch (Exception ex)
 		{
