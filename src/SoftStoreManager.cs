@@ -205,7 +205,7 @@ public class SoftStoreManager
 
 			return customerCollectionsId;
 		}
-		catch (Exception ex)
+		catch (Exception)
 		{
 			// The exception is rethrown unlogged. The blocking wrapper below then surfaces it
 			// wrapped in an AggregateException.
